@@ -287,7 +287,7 @@ namespace RemoteChunk
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
 
         private static bool IsDown(KeyboardShortcut shortcut)

@@ -29,6 +29,17 @@ namespace RemoteChunk
         public float PartnerRange;
     }
 
+    /// <summary>The main reason a herd breeds or does not.</summary>
+    internal enum Verdict
+    {
+        Breeding,
+        OnlyYoung,
+        PenFull,
+        Hungry,
+        Alarmed,
+        NoPartner
+    }
+
     /// <summary>
     /// Reads the game's own conditions for breeding from the objects in a zone, using SpawnSystem.GetNrOfInstances
     /// and the Procreation ranges, so the verdict matches what the game will do.
