@@ -16,7 +16,7 @@ namespace Example
     /// </summary>
     public class Host
     {
-        private const float FrameSeconds = 0.1f;
+        private const float FrameSeconds = 0.125f;
 
         private readonly Plugin _plugin;
         private readonly Terminal _terminal = new Terminal();
