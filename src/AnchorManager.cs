@@ -626,6 +626,7 @@ internal static class AnchorManager
             string title = Title(zone);
             zones.Remove(zone);
             TakenOver.Remove(zone);
+            LastClaims.Remove(zone);
             Probes.Remove(zone);
             NextProbe.Remove(zone);
             if (SpawnZones.TryGetValue(world, out HashSet<Vector2s> spawning))
@@ -674,6 +675,7 @@ internal static class AnchorManager
         Names.Remove(world);
         SleepZones.Remove(world);
         TakenOver.Clear();
+        LastClaims.Clear();
         Probes.Clear();
         NextProbe.Clear();
         ZoneRefresher.Reset();

@@ -19,14 +19,10 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
-
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
         public override string ToString()
@@ -67,7 +63,6 @@ namespace UnityEngine
         public static Color green => new Color(0f, 1f, 0f, 1f);
         public static Color yellow => new Color(1f, 0.92f, 0.016f, 1f);
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color red => new Color(1f, 0f, 0f, 1f);
 
         public override string ToString()
         {
@@ -83,12 +78,10 @@ namespace UnityEngine
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
         public static float Abs(float f) => MathF.Abs(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     }
 
     /// <summary>
@@ -106,19 +99,10 @@ namespace UnityEngine
 
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
 
-        /// <summary>
-        /// Copies a GameObject with all its components (Awake is called on the copied behaviours).
-        /// A component is copied with its whole GameObject, and its copy is returned.
-        /// </summary>
+        /// <summary>Copies a GameObject with all its components (Awake is called on the copied behaviours).</summary>
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is GameObject gameObject)
-            {
-                return (T)(Object)CloneGameObject(gameObject);
-            }
-            Component component = (Component)(Object)original;
-            int index = component.gameObject.components.IndexOf(component);
-            return (T)(Object)CloneGameObject(component.gameObject).components[index];
+            return (T)(Object)CloneGameObject((GameObject)(Object)original);
         }
 
         private static GameObject CloneGameObject(GameObject original)

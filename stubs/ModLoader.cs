@@ -144,13 +144,12 @@ namespace BepInEx.Configuration
     }
 
     /// <summary>One bound setting, without its type.</summary>
-    public abstract class ConfigEntryBase(ConfigFile configFile, string section, string key, Type settingType, ConfigDescription description)
+    public abstract class ConfigEntryBase(ConfigFile configFile, string section, string key, ConfigDescription description)
     {
         public ConfigFile ConfigFile { get; } = configFile;
         public string Section { get; } = section;
         public string Key { get; } = key;
         public ConfigDescription Description { get; } = description;
-        public Type SettingType { get; } = settingType;
 
         public abstract object BoxedValue { get; set; }
     }
@@ -161,7 +160,7 @@ namespace BepInEx.Configuration
         private T value;
 
         internal ConfigEntry(ConfigFile configFile, string section, string key, T value, ConfigDescription description)
-            : base(configFile, section, key, typeof(T), description)
+            : base(configFile, section, key, description)
         {
             this.value = Clamp(value);
         }
@@ -250,7 +249,6 @@ namespace BepInEx.Logging
     {
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
         public void LogDebug(object data) => Log("Debug", data);
 
         private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{sourceName}] {data}");
