@@ -40,7 +40,7 @@ namespace Example
                 switch (words[0])
                 {
                     case "world":
-                        net.m_world = new World { m_uid = long.Parse(words[1], CultureInfo.InvariantCulture), m_name = words[2] };
+                        net.m_world = new World { m_uid = long.Parse(words[1], CultureInfo.InvariantCulture) };
                         break;
                     case "player":
                     case "online":

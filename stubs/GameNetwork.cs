@@ -15,7 +15,6 @@ public record struct ZDOID(long UserID, uint ID)
 
 public class World
 {
-    public string m_name;
     public long m_uid;
 }
 
@@ -80,7 +79,7 @@ public class GameServer
     private float m_releaseTimer;
 
     /// <summary>Adds a world object with no owner; the host loads the world through it.</summary>
-    public ZDO Add(string prefab, Vector3 position, IEnumerable<string> flags)
+    public void Add(string prefab, Vector3 position, IEnumerable<string> flags)
     {
         ZDO zdo = new() { m_uid = new ZDOID(m_uid, m_nextId++), m_prefab = prefab.GetHashCode(), m_position = position };
         m_objects[zdo.m_uid] = zdo;
@@ -88,7 +87,6 @@ public class GameServer
         {
             zdo.Set(flag, true);
         }
-        return zdo;
     }
 
     internal void Store(ZDO zdo)
@@ -179,7 +177,6 @@ public class ZNet : MonoBehaviour
 
     public struct PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
     }
 
@@ -220,7 +217,7 @@ public class ZNet : MonoBehaviour
         List<PlayerInfo> list = new();
         foreach (Player player in Player.GetAllPlayers())
         {
-            list.Add(new PlayerInfo { m_name = player.name, m_characterID = new ZDOID(player.m_uid, 1) });
+            list.Add(new PlayerInfo { m_characterID = new ZDOID(player.m_uid, 1) });
         }
         return list;
     }
