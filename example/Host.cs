@@ -93,8 +93,9 @@ namespace Example
                     DrawSettings();
                     break;
                 case "click":
-                    bool numbered = words.Length > 2 && int.TryParse(words[^1], out int n);
-                    GUILayout.Click(string.Join(" ", words, 1, words.Length - (numbered ? 2 : 1)), numbered ? int.Parse(words[^1]) : 1);
+                    int n = 1;
+                    bool numbered = words.Length > 2 && int.TryParse(words[^1], out n);
+                    GUILayout.Click(string.Join(" ", words, 1, words.Length - (numbered ? 2 : 1)), numbered ? n : 1);
                     break;
                 case "text":
                     GUILayout.Type(int.Parse(words[1]), string.Join(" ", words, 2, words.Length - 2));

@@ -373,24 +373,30 @@ public class ZNetScene : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        GameObject sheep = Prefab("Sheep", typeof(Character), typeof(BaseAI), typeof(Tameable), typeof(Procreation));
-        GameObject lamb = Prefab("Lamb", typeof(Character), typeof(BaseAI), typeof(Growup));
-        lamb.GetComponent<Growup>().m_grownPrefab = sheep;
-        sheep.GetComponent<Procreation>().m_offspring = lamb;
-        GameObject wolf = Prefab("Wolf", typeof(Character), typeof(BaseAI));
-        Prefab("Spawner_Wolf", typeof(CreatureSpawner)).GetComponent<CreatureSpawner>().m_creaturePrefab = wolf;
-        Prefab("Berries", typeof(ItemDrop));
+        GameObject sheep = Creature("Sheep");
+        sheep.AddComponent<Tameable>();
+        Procreation procreation = sheep.AddComponent<Procreation>();
+        GameObject lamb = Creature("Lamb");
+        lamb.AddComponent<Growup>().m_grownPrefab = sheep;
+        procreation.m_offspring = lamb;
+        GameObject wolf = Creature("Wolf");
+        Prefab("Spawner_Wolf").AddComponent<CreatureSpawner>().m_creaturePrefab = wolf;
+        Prefab("Berries").AddComponent<ItemDrop>();
         Prefab("Wall");
     }
 
-    private GameObject Prefab(string name, params System.Type[] components)
+    private GameObject Creature(string name)
+    {
+        GameObject prefab = Prefab(name);
+        prefab.AddComponent<Character>();
+        prefab.AddComponent<BaseAI>();
+        return prefab;
+    }
+
+    private GameObject Prefab(string name)
     {
         GameObject prefab = new(name);
         prefab.AddComponent<ZNetView>();
-        foreach (System.Type type in components)
-        {
-            typeof(GameObject).GetMethod("AddComponent").MakeGenericMethod(type).Invoke(prefab, null);
-        }
         m_namedPrefabs[name.GetHashCode()] = prefab;
         return prefab;
     }
